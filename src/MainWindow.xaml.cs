@@ -2,7 +2,6 @@ using UwfChangeTool.ViewModels;
 using System.Windows;
 using System.IO.Pipes;
 using UwfChangeTool.Services;
-using UwfChangeTool.Util;
 using UwfChangeTool.Interfaces;
 using System.Windows.Input;
 
