@@ -77,12 +77,13 @@ namespace UwfChangeTool.Services
             if ((sdCardCount == usbTypeObjCount) && sdCardExistFlag)
             {
                 // The SD drive letter comes from GetDriverInfoList; a disk with no mounted
-                // partition leaves it null and the handle cannot open.
-                if (DeviceEject(Create_EjectUSBHandle(driverList.Where(x => x.InterfaceType == "USB").Where(x => x.model.Contains("SD")).ToList()[0].driveLetter)))
+                // partition leaves it null and nothing is ejected.
+                if (driverList.Where(x => x.InterfaceType == "USB").Where(x => x.model.Contains("SD")).ToList()[0].driveLetter is string sdDriveLetter && DeviceEject(Create_EjectUSBHandle(sdDriveLetter)))
                 {
-                    // The hub is found by a property containing the reader's name; First and [0]
-                    // throw if no hub matches after a successful eject.
-                    string targetConnectPort = getTargetDeviceInfoList("Win32_USBHub").Where(x => x.Any(i => i.value.Contains(sdcardConnectionPortName))).ToList().First().Where(x => x.PropatyName == "DeviceID").Select(x => x.value).ToList()[0];
+                    // The hub is found by a property containing the reader's name; if no hub
+                    // matches after a successful eject, the helper is not run.
+                    string targetConnectPort = getTargetDeviceInfoList("Win32_USBHub").Where(x => x.Any(i => i.value.Contains(sdcardConnectionPortName))).FirstOrDefault()?.Where(x => x.PropatyName == "DeviceID").Select(x => x.value).FirstOrDefault();
+                    if (targetConnectPort == null) return;
                     // The helper receives the hub's device ID prefixed with "@", as in "remove
                     // @USB\ROOT_HUB...".
                     targetConnectPort = "@" + targetConnectPort;

@@ -70,9 +70,8 @@ namespace UwfChangeTool.ViewModels
                 var model = _diskControl.GetDiskModel(drivename);
                 if (model == null)
                 {
-                    // The scan stops at the first drive with no model. Drives after it are not
-                    // listed and are not counted for the window width.
-                    break;
+                    // A drive with no model is skipped; the scan goes on with the next drive.
+                    continue;
                 }
 
                 var vm = new DiskModelViewModel(model, _diskControl);
@@ -614,8 +613,8 @@ namespace UwfChangeTool.ViewModels
         }
 
         /// <summary>
-        /// Runs on a worker thread. If disabling fails, it reports the error and leaves without
-        /// restarting.
+        /// Runs on a worker thread. If disabling fails, it reports the error, gives the window
+        /// back with the toggle still running DisableHorm, and leaves without restarting.
         /// </summary>
         private void TaskDisableHorm()
         {
@@ -623,6 +622,11 @@ namespace UwfChangeTool.ViewModels
             {
                 MessageBox.Show(Resources.ErrorHorm, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
 
+                ProgressVisibility = Visibility.Collapsed;
+                OkButtonVisibility = Visibility.Visible;
+                CancelButtonVisibility = Visibility.Visible;
+                ClickHormEnabled = true;
+                ClickHorm = new DelegateCommand(new Action(DisableHorm));
                 IsCheckedHorm = true;
                 return;
             }
