@@ -37,17 +37,17 @@ namespace UwfChangeTool.Services
             }
             // The control is hidden while Horm is reported on and shown otherwise, for every
             // volume alike.
-            Visibility visiable = Visibility.Visible;
+            Visibility visibility = Visibility.Visible;
             //Hormpassthrough
             if (NativeMethods.UwfGetHorm() == true)
             {
-                visiable = Visibility.Hidden;
+                visibility = Visibility.Hidden;
             }
             else
             {
-                visiable = Visibility.Visible;
+                visibility = Visibility.Visible;
             }
-            return new DiskModel(imagePath, driveLetter, visiable, isDiskProtected, statusMessage);
+            return new DiskModel(imagePath, driveLetter, visibility, isDiskProtected, statusMessage);
         }
         public bool ProtectVolume(string driveLetter)
         {

@@ -21,7 +21,7 @@ namespace UwfChangeTool.Services
 
         public struct DeviceInfo
         {
-            public string PropatyName;
+            public string PropertyName;
             public string value;
         }
         public struct DriverInfo
@@ -82,7 +82,7 @@ namespace UwfChangeTool.Services
                 {
                     // The hub is found by a property containing the reader's name; if no hub
                     // matches after a successful eject, the helper is not run.
-                    string targetConnectPort = getTargetDeviceInfoList("Win32_USBHub").Where(x => x.Any(i => i.value.Contains(sdcardConnectionPortName))).FirstOrDefault()?.Where(x => x.PropatyName == "DeviceID").Select(x => x.value).FirstOrDefault();
+                    string targetConnectPort = getTargetDeviceInfoList("Win32_USBHub").Where(x => x.Any(i => i.value.Contains(sdcardConnectionPortName))).FirstOrDefault()?.Where(x => x.PropertyName == "DeviceID").Select(x => x.value).FirstOrDefault();
                     if (targetConnectPort == null) return;
                     // The helper receives the hub's device ID prefixed with "@", as in "remove
                     // @USB\ROOT_HUB...".
@@ -248,7 +248,7 @@ namespace UwfChangeTool.Services
         private static DeviceInfo setTupleValue(string name, object value)
         {
             DeviceInfo deviceInfo = new DeviceInfo();
-            deviceInfo.PropatyName = name;
+            deviceInfo.PropertyName = name;
             // Null property values are stored as the text "null" so the later Contains match never
             // meets a null.
             deviceInfo.value = (value == null) ? "null" : value.ToString();

@@ -33,7 +33,7 @@ namespace UwfChangeTool.ViewModels
         private Visibility _progressVisibility;
         private bool isCheckedHorm;
         private bool _isHormEnabledVisible;
-        private Visibility _canceclButtonVisibility;
+        private Visibility _cancelButtonVisibility;
         private bool _clickHormEnabled;
         private Visibility _okButtonVisibility;
         private Visibility _hormVisibility;
@@ -125,10 +125,10 @@ namespace UwfChangeTool.ViewModels
 
         public Visibility CancelButtonVisibility
         {
-            get { return _canceclButtonVisibility; }
+            get { return _cancelButtonVisibility; }
             set
             {
-                _canceclButtonVisibility = value;
+                _cancelButtonVisibility = value;
                 NotifyPropertyChanged(nameof(CancelButtonVisibility));
             }
         }
@@ -657,7 +657,7 @@ namespace UwfChangeTool.ViewModels
 
         public struct DeviceInfo
         {
-            public string PropatyName;
+            public string PropertyName;
             public string value;
         }
 
