@@ -14,7 +14,7 @@ namespace UwfChangeTool.Services
         {
             // 呼叫 UwfGetNextFilter() 和 UwfGetNextVolume() 來取得狀態
             // NativeMethods.UwfGetNextFilter() 傳回 True，且 NativeMethods.UwfGetNextVolume(DriveLetter, ref isProtected) 取得 isProtected 為 True 時才算受保護
-            bool temp = NativeMethods.UwfGetNextFilter();
+            bool isNextFilterEnabled = NativeMethods.UwfGetNextFilter();
             bool isProtected = false;
             // The return value is ignored, so a failed query leaves isProtected false and the
             // volume shows as Off.
@@ -22,7 +22,7 @@ namespace UwfChangeTool.Services
             string imagePath = null;
             bool isDiskProtected = false;
             string statusMessage = null;
-            if (temp && isProtected)
+            if (isNextFilterEnabled && isProtected)
             {
                 imagePath = "Resources\\Images\\DiskProtected.png";
                 isDiskProtected = true;

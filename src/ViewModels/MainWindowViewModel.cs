@@ -344,7 +344,7 @@ namespace UwfChangeTool.ViewModels
         private static bool IsProtectAllVolumes()
         {
             bool result = true;
-            bool flg = false;
+            bool foundUnprotected = false;
 
             var drives = Directory.GetLogicalDrives();
             foreach (var drive in drives)
@@ -357,17 +357,17 @@ namespace UwfChangeTool.ViewModels
                 if (!ret)
                 {
                     result = false;
-                    flg = true;
+                    foundUnprotected = true;
                 }
 
                 if (!isProtected)
                 {
                     result = false;
-                    flg = true;
+                    foundUnprotected = true;
                 }
 
                 // found the first drive non-protected then do not need to check remain drives.
-                if (flg)
+                if (foundUnprotected)
                 {
                     break;
                 }
@@ -395,15 +395,15 @@ namespace UwfChangeTool.ViewModels
         }
 
         /// <summary>
-        /// flg means "stop without applying". The result is false only when the user answers No. If
-        /// nothing changed, it returns true and the caller closes the window.
+        /// The result is false only when the user answers No. If nothing changed or the filter is
+        /// already off with every disk unticked, it returns true and the caller closes the window.
         /// </summary>
         private bool ChangeUwf()
         {
             bool result = true;
             if (IsSwitchChanged())
             {
-                bool flg = false;
+                bool skipApply = false;
 
                 if (IsCheckedSwitch())
                 {
@@ -411,7 +411,7 @@ namespace UwfChangeTool.ViewModels
                         MessageBoxImage.Exclamation) == MessageBoxResult.No)
                     {
                         result = false;
-                        flg = true;
+                        skipApply = true;
                     }
                 }
                 else
@@ -424,7 +424,7 @@ namespace UwfChangeTool.ViewModels
                             MessageBoxImage.Exclamation) == MessageBoxResult.No)
                         {
                             result = false;
-                            flg = true;
+                            skipApply = true;
                         }
                     }
                     else
@@ -434,11 +434,11 @@ namespace UwfChangeTool.ViewModels
                         // and if the result value is returned true.
                         // (False is returned for users who actively cancel)
                         result = true;
-                        flg = true;
+                        skipApply = true;
                     }
                 }
 
-                if (!flg)
+                if (!skipApply)
                 {
                     var isProtected = false;
                     foreach (var vm in DiskModels)
@@ -556,14 +556,14 @@ namespace UwfChangeTool.ViewModels
         /// </summary>
         private bool IsCheckedSwitch()
         {
-            bool flg = false;
+            bool isCheckedSwitch = false;
             foreach (var vm in DiskModels)
             {
                 if (vm.IsChecked)
-                    flg = true;
+                    isCheckedSwitch = true;
             }
 
-            return flg;
+            return isCheckedSwitch;
         }
 
         /// <summary>
@@ -588,25 +588,25 @@ namespace UwfChangeTool.ViewModels
 
         private void OkWindow()
         {
-            bool flg = false;
+            bool keepOpen = false;
             // With the HORM box ticked, only the HORM path runs and disk switch changes are not
             // applied. The window closes only when the chosen path returns true.
             if (IsCheckedHorm)
             {
                 if (!EnableHorm())
                 {
-                    flg = true;
+                    keepOpen = true;
                 }
             }
             else
             {
                 if (!ChangeUwf())
                 {
-                    flg = true;
+                    keepOpen = true;
                 }
             }
 
-            if (!flg)
+            if (!keepOpen)
             {
                 Application.Current.Shutdown();
             }
