@@ -36,7 +36,7 @@ namespace UwfChangeTool.Services
         public static IntPtr Create_EjectUSBHandle(string driveLetter)
         {
             // Only the first character of driveLetter is used, so "E:" and "E" both open \\.\E:.
-            return NativeMethods.CreateFile(@"\\.\" + driveLetter[0] + @":", GENERIC_READ | GENERIC_WRITE, (FILE_SHARE_READ | FILE_SHARE_WRITE), IntPtr.Zero, (FILE_SHARE_READ | FILE_SHARE_WRITE), 0, IntPtr.Zero); ;
+            return NativeMethods.CreateFile(@"\\.\" + driveLetter[0] + @":", GENERIC_READ | GENERIC_WRITE, (FILE_SHARE_READ | FILE_SHARE_WRITE), IntPtr.Zero, (FILE_SHARE_READ | FILE_SHARE_WRITE), 0, IntPtr.Zero);
         }
 
         /// <summary>
@@ -226,7 +226,6 @@ namespace UwfChangeTool.Services
                 System.Threading.Thread.Sleep(500);
 
             }
-            ;
             return is_success;
         }
 
